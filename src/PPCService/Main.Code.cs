@@ -110,6 +110,7 @@ namespace PPCService
             ReadSettings();
 
             this.totalize_caller.Enabled = true;
+            this.killing_machine.Enabled = true;
 
             string datafile = MyLocation() + @"data.xml";
             if (File.Exists(datafile))
@@ -301,8 +302,7 @@ namespace PPCService
                 }
             }
 
-            // These keys are optional and default to empty. "so" then reaches Convert.ToInt32(""),
-            // which throws, so the request ends up in the catch below.
+            // These keys are optional and default to empty; an empty "so" is stored as sort order 0.
             string[] dkeys = { "dw", "so", "nt" };
             foreach (string dk in dkeys)
             {
@@ -362,7 +362,7 @@ namespace PPCService
                 product.product_quantity = AnyStrToDecimal(request["qu"]);
                 product.temp_discount = AnyStrToDecimal(request["dis"]);
                 product.product_discount = AnyStrToDecimal(request["pd"]);
-                product.sortorder = Convert.ToInt32(request["so"]);
+                product.sortorder = request["so"] == "" ? 0 : Convert.ToInt32(request["so"]);
                 product.notes = request["nt"];
                 data.products.Rows.Add(product);
             }
@@ -456,8 +456,8 @@ namespace PPCService
                     try
                     {
                         Dictionary<MainDS.ordersRow, List<MainDS.productsRow>> ToSpy = new Dictionary<MainDS.ordersRow, List<MainDS.productsRow>>();
-                        // Setting names are lowercased here, so an order is picked up only if its
-                        // orgid was stored in lower case; the match is case-sensitive.
+                        // The setting name is lowercased here, but MainDS compares strings without
+                        // regard to case, so an order with orgid SHOP1 is picked up for setting shop1.
                         foreach (DataRow r0 in data.orders.Select("orgid='" + setting.Name.ToLower() + "' and status='r'"))
                         {
                             MainDS.ordersRow ordr = (MainDS.ordersRow)r0;
@@ -483,12 +483,11 @@ namespace PPCService
                 }
                 else
                 {
-                    // With beeping off, this returns at once. The remaining settings are skipped,
-                    // and orders already queued in ToDelete keep status 'r', so they are offered
-                    // again on the next tick.
+                    // The out file is still waiting: this setting is skipped (with a beep when
+                    // beeping is on) and the pass goes on with the next setting.
                     if (!TheSpy.DoBeep)
                     {
-                        return false;
+                        continue;
                     }
                     Beep(1000, 300);
                     Beep(7000, 500);
