@@ -101,9 +101,10 @@ namespace PPCService.Tests
         public static void WaitFor(Func<bool> condition, int seconds = 20)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed.TotalSeconds < seconds)
+            bool met;
+            while (!(met = condition()) && watch.Elapsed.TotalSeconds < seconds)
                 Thread.Sleep(200);
-            Assert.True(condition(), "timed out");
+            Assert.True(met, "timed out");
         }
 
         public static string Log()
