@@ -271,6 +271,7 @@ namespace PPCService
             p.StartInfo.Arguments = "start \"Northwind PockPcNET II\" ";
             p.Start();
             p.WaitForExit();
+            p.Dispose();
         }
 
         /// <summary>
@@ -283,6 +284,7 @@ namespace PPCService
             p.StartInfo.Arguments = "stop \"Northwind PockPcNET II\" ";
             p.Start();
             p.WaitForExit();
+            p.Dispose();
         }
 
         private void btStart_Click(object sender, EventArgs e)
@@ -296,6 +298,8 @@ namespace PPCService
         /// </summary>        
         private void btrestore_Click(object sender, EventArgs e)
         {
+            if (listBox1.SelectedItem == null)
+                return;
             string s = listBox1.SelectedItem.ToString();
             btStop_Click(null, null);
             File.Copy(s, PpcSrvNET.MyLocation() + "data.xml", true);
@@ -390,6 +394,8 @@ namespace PPCService
 
         private void btget_Click(object sender, EventArgs e)
         {
+            if (listBox1.SelectedItem == null)
+                return;
             string s = listBox1.SelectedItem.ToString();
             ReadData(s);
         }

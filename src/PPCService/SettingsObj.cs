@@ -38,7 +38,7 @@ namespace PPCService
                     lines_2 = l.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
                     if (lines_2.Length == 2)
                     { 
-                        if (lines_2[0] == "out file")
+                        if (lines_2[0].Trim() == "out file")
                         { 
                             OutFile = lines_2[1].Trim();
                         }
@@ -74,9 +74,7 @@ namespace PPCService
                         or.uid + "," + stuff_3 + "," + stuff_2 +Environment.NewLine;
                     foreach (MainDS.productsRow orp in list[or])
                     {
-                        stuff_4 = orp.notes.Trim();
-                        if (stuff_4 == null)
-                            stuff_4 = "";
+                        stuff_4 = orp.notes == null ? "" : orp.notes.Trim();
                         if(stuff_4!="")
                             stuff_4 = "," + stuff_4;
                         stuff = stuff + "-,B," +

@@ -153,7 +153,6 @@ namespace PPCService
 
                 // this method sends it's own responses, so it is not a public function
                 Socket mySocket = MainListener.AcceptSocket();
-                ChewSocket(mySocket);
 
                 ParameterizedThreadStart p = new ParameterizedThreadStart(ChewSocket);
                 Thread subThread = new Thread(p);
@@ -201,7 +200,7 @@ namespace PPCService
                     //extract and store the HTTP version
                     sHttpVersion = sBuffer_begin.Substring(iStartPos, 8);
                     string full_request = sBuffer_begin.Substring(0, iStartPos - 1);
-                    full_request.Replace("\\", "/");
+                    full_request = full_request.Replace("\\", "/");
                     if (full_request.IndexOf(".") < 1 &&
                         !full_request.EndsWith("/"))
                         full_request = full_request + "/";
@@ -217,6 +216,8 @@ namespace PPCService
                         SendHeader(sHttpVersion, "", sBuffer.Length,
                             " 404 Not Found", ref mySocket);
                         SendToBrowser(sBuffer, ref mySocket);
+                        mySocket.Close();
+                        return;
                     }
 
                     string question;
@@ -233,21 +234,21 @@ namespace PPCService
                         catch { }
                         if (ballquestions.Length > 1)
                         {
-                            question = System.Web.HttpUtility.UrlDecode(ballquestions[1]);
+                            question = ballquestions[1];
                             string[] q_a_pairs = question.Split(new string[] { "&" }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string qa in q_a_pairs)
                             {
                                 if (qa.Contains("="))
                                 {
                                     int ix = qa.IndexOf('=');
-                                    string qq = qa.Substring(0, ix).ToLower();
-                                    string aa = qa.Substring(ix + 1);
+                                    string qq = System.Web.HttpUtility.UrlDecode(qa.Substring(0, ix)).ToLower();
+                                    string aa = System.Web.HttpUtility.UrlDecode(qa.Substring(ix + 1));
                                     if (!request_dict.ContainsKey(qq))
                                         request_dict.Add(qq, aa);
                                 }
                                 else
-                                    if (!request_dict.ContainsKey(qa.ToLower()))
-                                        request_dict.Add(qa.ToLower(), "");
+                                    if (!request_dict.ContainsKey(System.Web.HttpUtility.UrlDecode(qa).ToLower()))
+                                        request_dict.Add(System.Web.HttpUtility.UrlDecode(qa).ToLower(), "");
                             }
                         }
                     }
@@ -260,7 +261,7 @@ namespace PPCService
                     string response_string = Worker.ChewRequest(request_dict, ref MimeTypeOfResponse);
 
                     MemoryStream ms = new MemoryStream();
-                    byte[] toandit_1 = System.Text.Encoding.ASCII.GetBytes(response_string);
+                    byte[] toandit_1 = System.Text.Encoding.UTF8.GetBytes(response_string);
                     ms.Write(toandit_1, 0, toandit_1.Length);
 
 
@@ -294,6 +295,7 @@ namespace PPCService
             catch (Exception er)
             {
                 PpcSrvNET.LogTheEvent("Socket error (chew) : " + er.Message);
+                mySocket.Close();
             }
         }
 

@@ -84,6 +84,22 @@ namespace PPCService.Tests
         }
 
         [Fact]
+        public void OpenAndRestoreWithNoBackupSelectedChangeNothing()
+        {
+            string data = File.ReadAllText(Service.PathOf("data.xml"));
+            using (MainReadOn form = Open())
+            {
+                Find<TabControl>(form, "tabControl1").SelectedIndex = 1;
+                Application.DoEvents();
+                Find<ListBox>(form, "listBox1").SelectedIndex = -1;
+                Find<Button>(form, "btget").PerformClick();
+                Find<Button>(form, "btrestore").PerformClick();
+                Assert.Equal(new[] { "shop1", "shop2" }, Column(form, "gridOrders", "orgid"));
+            }
+            Assert.Equal(data, File.ReadAllText(Service.PathOf("data.xml")));
+        }
+
+        [Fact]
         public void RestoreBackupCopiesItOverTheData()
         {
             using (MainReadOn form = Open())

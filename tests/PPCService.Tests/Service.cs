@@ -85,10 +85,15 @@ namespace PPCService.Tests
             typeof(ServiceBase).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Body, args);
         }
 
+        /// <summary>A request on a connection of its own, as the listener closes each one after its answer.</summary>
         public static string Get(string query)
         {
-            using (WebClient client = new WebClient())
-                return client.DownloadString("http://127.0.0.1:" + Port + "/" + query);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Port + "/" + query);
+            request.KeepAlive = false;
+            request.Timeout = 10000;
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                return reader.ReadToEnd();
         }
 
         /// <summary>An order line of order ORGID+a1+dt 01.01.2026_10.00.00 with RC lines; extra adds keys.</summary>

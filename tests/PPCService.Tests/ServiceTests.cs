@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Timers;
 using Xunit;
 
@@ -97,6 +99,23 @@ namespace PPCService.Tests
         }
 
         [Fact]
+        public void ASettingWithSpacesAroundItsEqualsSignTakesAnOrderWithALineWithoutNotes()
+        {
+            string outfile = Path.Combine(Service.OutDir, "shop1.out");
+            Directory.CreateDirectory(Service.PathOf("settings/shop1"));
+            File.WriteAllText(Service.PathOf("settings/shop1/settings.ini"), "out file = " + outfile + Environment.NewLine);
+            MainDS data = new MainDS();
+            AddOrder(data, "a1", DateTime.Now, "r");
+            // Notes cleared in the dialog's grid are saved as no value.
+            data.products.Rows[0]["notes"] = DBNull.Value;
+            data.WriteXml(Service.PathOf("data.xml"), XmlWriteMode.IgnoreSchema);
+
+            using (Service service = new Service())
+                Service.WaitFor(() => File.Exists(outfile));
+            Assert.Equal("-,B,P1,1,0,", File.ReadAllLines(outfile)[1]);
+        }
+
+        [Fact]
         public void BeepingOnAWaitingOutFileStopsNoOtherSetting()
         {
             File.WriteAllText(Service.PathOf("settings/dobeep.txt"), "1");
@@ -184,6 +203,20 @@ namespace PPCService.Tests
                 Assert.Contains("agent=agent7", file);
                 Assert.Contains("orgid=shop1", file);
                 Assert.Empty(Directory.GetFiles(Service.PathOf("tmp")));
+            }
+        }
+
+        [Fact]
+        public void ADeviceThatHasNotSentItsRequestYetHoldsUpNoOther()
+        {
+            using (Service service = new Service())
+            using (TcpClient slow = new TcpClient("127.0.0.1", Service.Port))
+            {
+                Assert.Equal("welldone=g1", Service.SendLine("shop1", "g1", 2, ""));
+                byte[] request = Encoding.ASCII.GetBytes("GET /order_detail.to?orgid=shop1&hisid=a1&gid=g2&pc=P2&qu=1" +
+                    "&dt=01.01.2026_10.00.00&tt=5&rc=2&cc=C1&cd=0&dis=0&pd=0 HTTP/1.0\r\n\r\n");
+                slow.GetStream().Write(request, 0, request.Length);
+                Assert.EndsWith("welldone=g2", new StreamReader(slow.GetStream()).ReadToEnd());
             }
         }
 
