@@ -48,11 +48,16 @@ namespace PPCService.Tests
             return Find<DataGridView>(form, grid).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[column].Value)).ToArray();
         }
 
-        private static void SelectOldBackup(Form form)
+        private static ListBox ShowBackups(Form form)
         {
             Find<TabControl>(form, "tabControl1").SelectedIndex = 1;
             Application.DoEvents();
-            ListBox list = Find<ListBox>(form, "listBox1");
+            return Find<ListBox>(form, "listBox1");
+        }
+
+        private static void SelectOldBackup(Form form)
+        {
+            ListBox list = ShowBackups(form);
             list.SelectedItem = list.Items.Cast<object>().Single(i => i.ToString().EndsWith("00.00.xml"));
         }
 
@@ -89,9 +94,7 @@ namespace PPCService.Tests
             string data = File.ReadAllText(Service.PathOf("data.xml"));
             using (MainReadOn form = Open())
             {
-                Find<TabControl>(form, "tabControl1").SelectedIndex = 1;
-                Application.DoEvents();
-                Find<ListBox>(form, "listBox1").SelectedIndex = -1;
+                ShowBackups(form).SelectedIndex = -1;
                 Find<Button>(form, "btget").PerformClick();
                 Find<Button>(form, "btrestore").PerformClick();
                 Assert.Equal(new[] { "shop1", "shop2" }, Column(form, "gridOrders", "orgid"));

@@ -97,10 +97,15 @@ namespace PPCService.Tests
         }
 
         /// <summary>An order line of order ORGID+a1+dt 01.01.2026_10.00.00 with RC lines; extra adds keys.</summary>
+        public static string LineQuery(string orgid, string gid, int rc, string extra)
+        {
+            return "order_detail.to?orgid=" + orgid + "&hisid=a1&gid=" + gid + "&pc=P" + gid + "&qu=2&dt=01.01.2026_10.00.00" +
+                "&tt=12.5&rc=" + rc + "&cc=C1&cd=0&dis=0,5&pd=0" + extra;
+        }
+
         public static string SendLine(string orgid, string gid, int rc, string extra)
         {
-            return Get("order_detail.to?orgid=" + orgid + "&hisid=a1&gid=" + gid + "&pc=P" + gid + "&qu=2&dt=01.01.2026_10.00.00" +
-                "&tt=12.5&rc=" + rc + "&cc=C1&cd=0&dis=0,5&pd=0" + extra);
+            return Get(LineQuery(orgid, gid, rc, extra));
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 20)

@@ -213,8 +213,7 @@ namespace PPCService.Tests
             using (TcpClient slow = new TcpClient("127.0.0.1", Service.Port))
             {
                 Assert.Equal("welldone=g1", Service.SendLine("shop1", "g1", 2, ""));
-                byte[] request = Encoding.ASCII.GetBytes("GET /order_detail.to?orgid=shop1&hisid=a1&gid=g2&pc=P2&qu=1" +
-                    "&dt=01.01.2026_10.00.00&tt=5&rc=2&cc=C1&cd=0&dis=0&pd=0 HTTP/1.0\r\n\r\n");
+                byte[] request = Encoding.ASCII.GetBytes("GET /" + Service.LineQuery("shop1", "g2", 2, "") + " HTTP/1.0\r\n\r\n");
                 slow.GetStream().Write(request, 0, request.Length);
                 Assert.EndsWith("welldone=g2", new StreamReader(slow.GetStream()).ReadToEnd());
             }
