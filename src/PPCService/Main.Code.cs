@@ -16,13 +16,13 @@ namespace PPCService
     {
         private System.ComponentModel.Container components;
 
-        private System.Timers.Timer killing_machine;
+        private System.Timers.Timer listener_renewal;
 
         private System.Timers.Timer totalize_caller;
 
         private MainDS data;
 
-        private SrvSocket TheSpy;
+        private SrvSocket Listener;
 
         public static PpcSrvNET ServiceBody;
 
@@ -56,17 +56,17 @@ namespace PPCService
 
         private void InitializeComponent()
         {
-            this.killing_machine = new System.Timers.Timer();
+            this.listener_renewal = new System.Timers.Timer();
             this.totalize_caller = new System.Timers.Timer();
             this.data = new MainDS();
-            ((System.ComponentModel.ISupportInitialize)(this.killing_machine)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.listener_renewal)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.totalize_caller)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.data)).BeginInit();
             // 
-            // killing_machine
+            // listener_renewal
             // 
-            this.killing_machine.Interval = 1000000D;
-            this.killing_machine.Elapsed += new System.Timers.ElapsedEventHandler(this.killing_machine_Elapsed);
+            this.listener_renewal.Interval = 1000000D;
+            this.listener_renewal.Elapsed += new System.Timers.ElapsedEventHandler(this.listener_renewal_Elapsed);
             // 
             // totalize_caller
             // 
@@ -81,7 +81,7 @@ namespace PPCService
             // Service1
             // 
             this.ServiceName = "Pocket PC Sevice NET II";
-            ((System.ComponentModel.ISupportInitialize)(this.killing_machine)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.listener_renewal)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.totalize_caller)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.data)).EndInit();
 
@@ -105,12 +105,12 @@ namespace PPCService
 
         protected override void OnStart(string[] args)
         {
-            TheSpy = new SrvSocket();
+            Listener = new SrvSocket();
             SettingsList.Clear();
             ReadSettings();
 
             this.totalize_caller.Enabled = true;
-            this.killing_machine.Enabled = true;
+            this.listener_renewal.Enabled = true;
 
             string datafile = MyLocation() + @"data.xml";
             if (File.Exists(datafile))
@@ -148,15 +148,15 @@ namespace PPCService
         /// This throws away the current socket listener and starts a new one. Errors from stopping
         /// the old listener are ignored.
         /// </summary>
-        private void killing_machine_Elapsed(object sender, ElapsedEventArgs e)
+        private void listener_renewal_Elapsed(object sender, ElapsedEventArgs e)
         {
             try
             {
-                TheSpy.DoStop();
+                Listener.DoStop();
             }
             catch { }
 
-            TheSpy = new SrvSocket();
+            Listener = new SrvSocket();
         }
 
         protected override void OnStop()
@@ -166,11 +166,11 @@ namespace PPCService
             DoDataBackup();
             DoDataSave();
 
-            killing_machine.Enabled = false;
+            listener_renewal.Enabled = false;
             totalize_caller.Enabled = false;
             try
             {
-                TheSpy.DoStop();
+                Listener.DoStop();
             }
             catch { }
 
@@ -485,7 +485,7 @@ namespace PPCService
                 {
                     // The out file is still waiting: this setting is skipped (with a beep when
                     // beeping is on) and the pass goes on with the next setting.
-                    if (!TheSpy.DoBeep)
+                    if (!Listener.DoBeep)
                     {
                         continue;
                     }

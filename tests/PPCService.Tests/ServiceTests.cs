@@ -224,11 +224,11 @@ namespace PPCService.Tests
         {
             using (Service service = new Service())
             {
-                Timer renewal = (Timer)service.Field("killing_machine");
+                Timer renewal = (Timer)service.Field("listener_renewal");
                 Assert.True(renewal.Enabled);
-                object listener = service.Field("TheSpy");
+                object listener = service.Field("Listener");
                 renewal.Interval = 300;
-                Service.WaitFor(() => service.Field("TheSpy") != listener);
+                Service.WaitFor(() => service.Field("Listener") != listener);
                 renewal.Interval = 1000000;
                 Assert.Equal("welldone=g1", Service.SendLine("shop1", "g1", 2, ""));
                 Assert.DoesNotContain("ERROR", Service.Log());
