@@ -455,24 +455,24 @@ namespace PPCService
                 {
                     try
                     {
-                        Dictionary<MainDS.ordersRow, List<MainDS.productsRow>> ToSpy = new Dictionary<MainDS.ordersRow, List<MainDS.productsRow>>();
+                        Dictionary<MainDS.ordersRow, List<MainDS.productsRow>> ReadyOrders = new Dictionary<MainDS.ordersRow, List<MainDS.productsRow>>();
                         // The setting name is lowercased here, but MainDS compares strings without
                         // regard to case, so an order with orgid SHOP1 is picked up for setting shop1.
                         foreach (DataRow r0 in data.orders.Select("orgid='" + setting.Name.ToLower() + "' and status='r'"))
                         {
                             MainDS.ordersRow ordr = (MainDS.ordersRow)r0;
-                            List<MainDS.productsRow> Prdcts = new List<MainDS.productsRow>();
-                            DataRow[] RecProd = data.products.Select("ix='" + ordr.ix.ToString() + "'", "sortorder");
-                            foreach (DataRow r in RecProd)
+                            List<MainDS.productsRow> Products = new List<MainDS.productsRow>();
+                            DataRow[] ProductRows = data.products.Select("ix='" + ordr.ix.ToString() + "'", "sortorder");
+                            foreach (DataRow r in ProductRows)
                             {
-                                Prdcts.Add((MainDS.productsRow)r);
+                                Products.Add((MainDS.productsRow)r);
                             }
-                            ToSpy.Add(ordr, Prdcts);
-                            // ToSpy keeps growing across this loop, so each MakeOutFile call gets
+                            ReadyOrders.Add(ordr, Products);
+                            // ReadyOrders keeps growing across this loop, so each MakeOutFile call gets
                             // every ready order collected so far for this setting, not just the
                             // current one. An order is queued for status 'd' only when the call
                             // that added it returns true.
-                            if (setting.MakeOutFile(ToSpy)) { ToDelete.Add(ordr); }
+                            if (setting.MakeOutFile(ReadyOrders)) { ToDelete.Add(ordr); }
                         }
                     }
                     catch (Exception exc)
@@ -525,18 +525,18 @@ namespace PPCService
 
                 foreach (MainDS.ordersRow ord in ToPurge)
                 {
-                    List<MainDS.productsRow> ToSketch = new List<MainDS.productsRow>();
+                    List<MainDS.productsRow> ProductsToRemove = new List<MainDS.productsRow>();
                     foreach (DataRow r0 in data.products.Select("ix = '" + ord.ix.ToString() + "'"))
                     {
                         MainDS.productsRow prod = (MainDS.productsRow)r0;
-                        ToSketch.Add(prod);
+                        ProductsToRemove.Add(prod);
                     }
                     // The order's products are removed first, then the order row itself.
-                    foreach (MainDS.productsRow tsk in ToSketch)
+                    foreach (MainDS.productsRow product in ProductsToRemove)
                     {
-                        data.products.Rows.Remove(tsk);
+                        data.products.Rows.Remove(product);
                     }
-                    ToSketch.Clear();
+                    ProductsToRemove.Clear();
                     data.orders.Rows.Remove(ord);
                 }
             }

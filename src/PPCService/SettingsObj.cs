@@ -28,19 +28,19 @@ namespace PPCService
 
         private void read()
         {
-            string el = File.ReadAllText(RootFolder + "settings.ini").ToLower();
-            string[] lines_1 = el.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            string[] lines_2;
-            foreach (string l in lines_1)
+            string ini = File.ReadAllText(RootFolder + "settings.ini").ToLower();
+            string[] lines = ini.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] key_value;
+            foreach (string l in lines)
             {
                 if (l.Contains("="))
                 {
-                    lines_2 = l.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
-                    if (lines_2.Length == 2)
+                    key_value = l.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+                    if (key_value.Length == 2)
                     { 
-                        if (lines_2[0].Trim() == "out file")
+                        if (key_value[0].Trim() == "out file")
                         { 
-                            OutFile = lines_2[1].Trim();
+                            OutFile = key_value[1].Trim();
                         }
                     }
                 }
@@ -52,39 +52,39 @@ namespace PPCService
                 return false;
             try
             {
-                string stuff = "";
-                string stuff_2;
-                string stuff_3;
-                string stuff_4;
+                string content = "";
+                string time;
+                string extra;
+                string notes;
                 foreach (MainDS.ordersRow or in list.Keys)
                 {
-                    stuff_2 = "";
+                    time = "";
                     try
                     {
-                        stuff_2 = or.datestamp;
-                        if (stuff_2.Length > 10)
-                            stuff_2 = stuff_2.Substring(11, 2) + ":" + stuff_2.Substring(14, 2);
+                        time = or.datestamp;
+                        if (time.Length > 10)
+                            time = time.Substring(11, 2) + ":" + time.Substring(14, 2);
                     }
                     catch { }
-                    stuff_3 = or.extra == null ? "" : or.extra;
-                    if (stuff_3 == "$")
-                        stuff_3 = "";
-                    stuff = stuff + "-,K," + or.client_code.Replace("$", ",") + "," +
+                    extra = or.extra == null ? "" : or.extra;
+                    if (extra == "$")
+                        extra = "";
+                    content = content + "-,K," + or.client_code.Replace("$", ",") + "," +
                         or.client_discount.ToString("F3").Replace(",", ".").Replace(".000", "") + "," +
-                        or.uid + "," + stuff_3 + "," + stuff_2 +Environment.NewLine;
+                        or.uid + "," + extra + "," + time +Environment.NewLine;
                     foreach (MainDS.productsRow orp in list[or])
                     {
-                        stuff_4 = orp.notes == null ? "" : orp.notes.Trim();
-                        if(stuff_4!="")
-                            stuff_4 = "," + stuff_4;
-                        stuff = stuff + "-,B," +
+                        notes = orp.notes == null ? "" : orp.notes.Trim();
+                        if(notes!="")
+                            notes = "," + notes;
+                        content = content + "-,B," +
                             orp.product_code + "," +
                             orp.product_quantity.ToString("F3").Replace(",",".").Replace(".000", "") + "," +
                             orp.temp_discount.ToString("F3").Replace(",", ".").Replace(".000", "") + "," +
-                            stuff_4 + Environment.NewLine;
+                            notes + Environment.NewLine;
                     }
                 }
-                File.WriteAllText(OutFile, stuff);
+                File.WriteAllText(OutFile, content);
                 return true;
             }
             catch {

@@ -48,11 +48,11 @@ namespace PPCService
                         orgid = CleanArgument(request["orgid"]);
                     string folder = PpcSrvNET.MyLocation() + "tmp/";
                     Guid g = Guid.NewGuid();
-                    string file_named = g.ToString().Replace("-", "");
+                    string file_name = g.ToString().Replace("-", "");
                     Process p = new Process();
                     p.StartInfo.FileName = PpcSrvNET.MyLocation() + "psrconf.exe";
                     p.StartInfo.Arguments = " command=getfile agent=" + aid + 
-                                " orgid=" + orgid + " tempfile=" + file_named + " ";
+                                " orgid=" + orgid + " tempfile=" + file_name + " ";
                     PpcSrvNET.LogTheEvent("Question is: \"" +
                                         p.StartInfo.FileName + "\" " + p.StartInfo.Arguments);
                     try
@@ -66,10 +66,10 @@ namespace PPCService
                     p.WaitForExit();
                     p.Dispose();
 
-                    if (File.Exists(folder + file_named))
+                    if (File.Exists(folder + file_name))
                     {
-                        return_msg = File.ReadAllText(folder + file_named);
-                        File.Delete(folder + file_named);
+                        return_msg = File.ReadAllText(folder + file_name);
+                        File.Delete(folder + file_name);
                     }
                 }
                 catch (Exception ex)
