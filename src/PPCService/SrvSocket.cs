@@ -9,7 +9,7 @@ using System.IO;
 namespace PPCService
 {
     /// <summary>
-    /// watches request to a socket, and reads the retuned information
+    /// watches requests to a socket, and reads the returned information
     /// websocket (http)
     /// </summary>
     class SrvSocket
@@ -29,9 +29,8 @@ namespace PPCService
             {
                 try
                 {
-                    string pp_string = File.ReadAllText(PpcSrvNET.MyLocation() + "settings\\port.txt");
-                    int port_obtained = Convert.ToInt32(pp_string.Trim());
-                    port = port_obtained;
+                    string port_text = File.ReadAllText(PpcSrvNET.MyLocation() + "settings\\port.txt");
+                    port = Convert.ToInt32(port_text.Trim());
                 }
                 catch 
                 {
@@ -60,7 +59,7 @@ namespace PPCService
         }
 
         /// <summary>
-        /// Thread shoormay stop the listener without killing the main thread
+        /// Stops the listener thread without killing the main thread
         /// </summary>
         public void DoStop() 
         {
@@ -85,7 +84,7 @@ namespace PPCService
         /// Build and send a successful return-value on a request passed in through a socket
         /// REF http://www.w3schools.com/tags/ref_httpmessages.asp
         /// </summary>
-        /// <param name="sHttpVersion">The http version that wotks</param>
+        /// <param name="sHttpVersion">The http version that works</param>
         /// <param name="sMIMEHeader">So that the recipient may "see" the file type without reading it</param>
         /// <param name="iTotBytes">Content length, needed before content</param>
         /// <param name="sStatusCode">The status line text, like ' 200 OK' or ' 404 Not Found'</param>
@@ -142,7 +141,7 @@ namespace PPCService
 
         /// <summary>
         /// Thread for listening for incoming messages through the port
-        /// The thread that generates this is high-priority, but thr extra 
+        /// The thread that generates this is high-priority, but the extra 
         /// sub-threads are lower priority
         /// </summary>
         public void StartListen()
@@ -151,7 +150,7 @@ namespace PPCService
             {
                 if (pMustStop) { return; }
 
-                // this method sends it's own responses, so it is not a public function
+                // this method sends its own responses, so it is not a public function
                 Socket mySocket = MainListener.AcceptSocket();
 
                 ParameterizedThreadStart p = new ParameterizedThreadStart(ChewSocket);
@@ -179,7 +178,6 @@ namespace PPCService
                     string sBuffer = "";
                     string sHttpVersion = "";
 
-                    IPEndPoint ipep = (IPEndPoint)mySocket.RemoteEndPoint;
                     request_dict.Add("tcp_remote_end_point", mySocket.RemoteEndPoint.ToString());
                     request_dict.Add("tcp_the_protocoltype", mySocket.ProtocolType.ToString());
                     request_dict.Add("tcp_the_sockettype", mySocket.SocketType.ToString());
@@ -226,15 +224,15 @@ namespace PPCService
                     if (sRequestedFile.Contains("?"))
                     {
                         // full request is "get /<script>?<question=answer>&<q=a>&...
-                        string[] ballquestions = sRequestedFile.Split(new string[] { "?" }, StringSplitOptions.None);
+                        string[] file_and_query = sRequestedFile.Split(new string[] { "?" }, StringSplitOptions.None);
                         try
                         {
-                            request_dict.Add("httpget_requested_file", ballquestions[0]);
+                            request_dict.Add("httpget_requested_file", file_and_query[0]);
                         }
                         catch { }
-                        if (ballquestions.Length > 1)
+                        if (file_and_query.Length > 1)
                         {
-                            question = ballquestions[1];
+                            question = file_and_query[1];
                             string[] q_a_pairs = question.Split(new string[] { "&" }, StringSplitOptions.RemoveEmptyEntries);
                             foreach (string qa in q_a_pairs)
                             {
@@ -261,14 +259,12 @@ namespace PPCService
                     string response_string = Worker.ChewRequest(request_dict, ref MimeTypeOfResponse);
 
                     MemoryStream ms = new MemoryStream();
-                    byte[] toandit_1 = System.Text.Encoding.UTF8.GetBytes(response_string);
-                    ms.Write(toandit_1, 0, toandit_1.Length);
+                    byte[] response_bytes = System.Text.Encoding.UTF8.GetBytes(response_string);
+                    ms.Write(response_bytes, 0, response_bytes.Length);
 
 
-                    int OriginalBT = 0;	// file-size
+                    int iTotBytes = 0;	// file-size
 
-                    string trytoread ;
-                    trytoread = "";
                     ms.Seek(0, SeekOrigin.Begin);
 
                     // returns stream-reader seems a strange concept to use the "Reader" in the send methods....YES...
@@ -278,12 +274,11 @@ namespace PPCService
                     int iBytes;             // from the compare
                     while ((iBytes = reader.Read(myDataBuffer, 0, myDataBuffer.Length)) != 0)	// if bytes newly read in <> none
                     {
-                        trytoread += System.Text.Encoding.ASCII.GetString(myDataBuffer, 0, iBytes);
-                        OriginalBT += iBytes;
+                        iTotBytes += iBytes;
                     }
                     reader.Close();
 
-                    SendHeader(sHttpVersion, MimeTypeOfResponse, OriginalBT,
+                    SendHeader(sHttpVersion, MimeTypeOfResponse, iTotBytes,
                         " 200 OK", ref mySocket);
                     SendToBrowser(myDataBuffer, ref mySocket);
 
