@@ -35,14 +35,14 @@ namespace PPCService
             // Any command-line argument opens the dialog instead of running as a service.
             if (args.Length > 0)
             {
-                MainReadOn mainry = new MainReadOn();
-                mainry.ShowDialog();
-                mainry.Dispose();
+                MainReadOn dialog = new MainReadOn();
+                dialog.ShowDialog();
+                dialog.Dispose();
                 return;
             }
             try
             {
-  ServiceBase[] ServicesToRun = new ServiceBase[] { new PpcSrvNET() };
+                ServiceBase[] ServicesToRun = new ServiceBase[] { new PpcSrvNET() };
                 ServiceBase.Run(ServicesToRun);
             }
             catch (Exception exc)
@@ -127,8 +127,6 @@ namespace PPCService
                     LogTheEvent("ERROR.START:" + exc.Message);
                 }
             }
-
-            CultureInfo info = CultureInfo.InstalledUICulture;
         }
 
         private void DoDataSave()
@@ -419,7 +417,7 @@ namespace PPCService
             {
                 // Unparsable input gives 0 rather than an error, so a bad quantity or total is
                 // stored as 0.
-                return (decimal)0;
+                return 0;
             }
         }
 

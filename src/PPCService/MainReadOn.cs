@@ -10,7 +10,7 @@ using System.IO;
 namespace PPCService
 {
     /// <summary>
-    /// Form for viewing incoming orders, and rewriting the driy file
+    /// Form for viewing incoming orders, and rewriting the data file
     /// </summary>
     public class MainReadOn : Form
     {
