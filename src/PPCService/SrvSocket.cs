@@ -245,8 +245,11 @@ namespace PPCService
                                         request_dict.Add(qq, aa);
                                 }
                                 else
-                                    if (!request_dict.ContainsKey(System.Web.HttpUtility.UrlDecode(qa).ToLower()))
-                                        request_dict.Add(System.Web.HttpUtility.UrlDecode(qa).ToLower(), "");
+                                {
+                                    string qq = System.Web.HttpUtility.UrlDecode(qa).ToLower();
+                                    if (!request_dict.ContainsKey(qq))
+                                        request_dict.Add(qq, "");
+                                }
                             }
                         }
                     }
